@@ -102,7 +102,7 @@ namespace MiUsbFix {
             throw new InvalidDataException("O arquivo de ativação selecionado está em formato inválido.");
         }
 
-        private static void WriteProtected(string filename, byte[] secret) {
+        internal static void WriteProtected(string filename, byte[] secret) {
             // Writing to a unique temporary file and then replacing means a failed write never
             // leaves a partial protected file behind.
             string temp = filename + "." + Guid.NewGuid().ToString("N") + ".tmp";

@@ -245,7 +245,11 @@ namespace MiUsbFix {
                         }
                         // Checked again because CheckTrial may just have cleared activationNeeded.
                         if (activationNeeded && !await PrepareDownloadAccess()) {
-                            return;
+                            if (Subscription.HasDownloadAccess || !ShowSubscriptionActivation()) {
+                                return;
+                            }
+                            activationNeeded = false;
+                            Render(TunnelState.Stopped, "Acesso liberado. Clique em CONECTAR.");
                         }
                     } finally {
                         connectingWithDownload = false;
