@@ -6,7 +6,7 @@ Protocol (UTF-8 lines ending in \\n): the client sends `MIFIX <credential>`; the
 (unknown ones). For each connection to the session's public listener it sends `OPEN <id>`; the
 client opens a new connection, sends `DATA <id>`, and the two are joined.
 
-    relay.py --listen H:P --public H:P --accept CRED... [--ended CRED...]
+    relay.py --listen H:P --public H:P [--accept CRED...] [--ended CRED...]
 
 A public port of 0 takes a free one. The public listener closes with its control connection."""
 import argparse
