@@ -65,8 +65,8 @@ namespace MiUsbFix {
 
             Panel addressBox = Theme.AddBox(this, new Rectangle(16, 146, 390, 89), Surface);
             LabelAt(addressBox, "ENDEREÇO DE ATENDIMENTO", 10, 9, 369, 20, TextColor, 9, false);
-            // The fixed public address is used only without a subscription; with one, the address
-            // is known only once the tunnel connects.
+            // The fixed public address is used only without a subscription; with one, or without a
+            // fixed address, the address is known only once the tunnel connects.
             publicHost = Subscription.Enabled ? null : PublicAddress.Load();
             Panel field = Theme.AddBox(addressBox, new Rectangle(10, 39, 370, 38), Theme.Field);
             address = new TextBox {
@@ -108,7 +108,7 @@ namespace MiUsbFix {
 
             licenseRedirector = new LinkLabel {
                 Text = "ATIVAR LICENÇA USB",
-                Bounds = new Rectangle(16, 490, 159, 18),
+                Bounds = new Rectangle(16, 490, 121, 18),
                 LinkColor = Muted,
                 ActiveLinkColor = Accent,
                 VisitedLinkColor = Muted,
@@ -452,7 +452,7 @@ namespace MiUsbFix {
             if (status == TunnelState.Reconnecting) {
                 Render(status, "Reconectando…");
             } else if (status == TunnelState.Connected) {
-                if (Subscription.Enabled) {
+                if (publicHost == null) {
                     address.Text = session.Address;
                 }
                 Render(status, "Envie o endereço ao cliente e acompanhe o aparelho no USB Redirector.");
@@ -486,10 +486,10 @@ namespace MiUsbFix {
 
         private void Render(TunnelState state, string message) {
             bool connected = state == TunnelState.Connected;
-            // With a subscription the address belongs to the session, so it is reset whenever the
-            // connection stops.
-            if (Subscription.Enabled && state == TunnelState.Stopped) {
-                address.Text = "Disponível ao conectar";
+            // Without a fixed public host the address belongs to the session, so it is reset
+            // whenever the connection stops.
+            if (publicHost == null && state == TunnelState.Stopped) {
+                address.Text = Subscription.Enabled ? "Disponível ao conectar" : PublicAddress.Format(publicHost);
             }
             stateLabel.Text = connected ? "● CONECTADO" : state == TunnelState.Reconnecting ? "RECONECTANDO" : state == TunnelState.Connecting ? "CONECTANDO" : "● DESCONECTADO";
             stateLabel.ForeColor = connected ? Green : state == TunnelState.Stopped ? Muted : Amber;
