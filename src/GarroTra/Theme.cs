@@ -46,12 +46,12 @@ namespace GarroTra
         }
 
         public static Label AddLabel(
-            Control parent, string title, Rectangle bounds, Color color,
+            Control parent, string text, Rectangle bounds, Color color,
             float size, bool bold)
         {
             Label label = new Label
             {
-                Text = title,
+                Text = text,
                 Bounds = bounds,
                 ForeColor = color,
                 BackColor = Color.Transparent,
@@ -179,24 +179,22 @@ namespace GarroTra
         {
             if (Width < 2 || Height < 2) return;
             // A disabled button uses Surface for both stops, which gives a flat face.
-            Color top = Enabled
+            Color bottom = Enabled
                 ? (soft ? Color.FromArgb(255, 218, 106) : Theme.Accent)
                 : Theme.Surface;
-            Color bottom = Enabled
+            Color top = Enabled
                 ? (soft ? Color.FromArgb(255, 232, 152) : Color.FromArgb(255, 226, 122))
                 : Theme.Surface;
-            // Hovering lightens the "bottom" colour by 20 percent.
+            // Hovering lightens the top colour by 20 percent.
             if (Enabled && hovered)
-                bottom = ControlPaint.Light(bottom, 0.2F);
+                top = ControlPaint.Light(top, 0.2F);
 
             args.Graphics.Clear(Parent.BackColor);
             args.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
-            // In vertical mode the brush puts its first colour, "bottom", at the upper edge and
-            // "top" at the lower edge.
             using (GraphicsPath path = Theme.Rounded(
                 new Rectangle(0, 0, Width - 1, Height - 1), 4))
             using (LinearGradientBrush fill = new LinearGradientBrush(
-                ClientRectangle, bottom, top, LinearGradientMode.Vertical))
+                ClientRectangle, top, bottom, LinearGradientMode.Vertical))
             using (Pen border = new Pen(Enabled
                 ? Color.FromArgb(194, 143, 23) : Theme.Line))
             {
