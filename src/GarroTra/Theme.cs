@@ -287,32 +287,32 @@ namespace GarroTra
                 }
 
                 // A fresh folder per run means CreateNew cannot meet a leftover file.
-                string directory = System.IO.Path.Combine(
+                string directory = Path.Combine(
                     Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                     "ALMERIO", "UltraViewer-" + Guid.NewGuid().ToString("N"));
-                System.IO.Directory.CreateDirectory(directory);
-                string path = System.IO.Path.Combine(directory, "UltraViewer_setup.exe");
+                Directory.CreateDirectory(directory);
+                string path = Path.Combine(directory, "UltraViewer_setup.exe");
                 try
                 {
-                    using (System.IO.FileStream output = new System.IO.FileStream(
-                        path, System.IO.FileMode.CreateNew,
-                        System.IO.FileAccess.Write, System.IO.FileShare.None))
+                    using (FileStream output = new FileStream(
+                        path, FileMode.CreateNew,
+                        FileAccess.Write, FileShare.None))
                         resource.CopyTo(output);
 
                     System.Diagnostics.Process installer;
                     // The hash is taken from the file on disk while it stays open with read-only
                     // sharing. Start sits inside this using so the bytes that were checked cannot
                     // be rewritten before launch.
-                    using (System.IO.FileStream input = new System.IO.FileStream(
-                        path, System.IO.FileMode.Open,
-                        System.IO.FileAccess.Read, System.IO.FileShare.Read))
+                    using (FileStream input = new FileStream(
+                        path, FileMode.Open,
+                        FileAccess.Read, FileShare.Read))
                     using (System.Security.Cryptography.SHA256 sha = System.Security.Cryptography.SHA256.Create())
                     {
                         // The digest is upper-case hex without dashes and is compared ordinally,
                         // so the constant must stay upper-case.
                         string digest = BitConverter.ToString(sha.ComputeHash(input)).Replace("-", "");
                         if (!string.Equals(digest, Sha256, StringComparison.Ordinal))
-                            throw new System.IO.InvalidDataException();
+                            throw new InvalidDataException();
 
                         // The runas verb asks for elevation. Declining it surfaces as a
                         // Win32Exception.
@@ -343,10 +343,10 @@ namespace GarroTra
                     // empty.
                     try
                     {
-                        System.IO.File.Delete(path);
-                        System.IO.Directory.Delete(directory);
+                        File.Delete(path);
+                        Directory.Delete(directory);
                     }
-                    catch (System.IO.IOException)
+                    catch (IOException)
                     { }
                     catch (UnauthorizedAccessException)
                     { }
