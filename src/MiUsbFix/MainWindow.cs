@@ -213,7 +213,7 @@ namespace MiUsbFix {
 
         private async Task RefreshLocalStatus() {
             // Probes the local USB service port with a 1400 ms timeout.
-            bool ready = await Pilot.TcpAvailable("127.0.0.1", 32038, 1400);
+            bool ready = await Pilot.TcpAvailable("127.0.0.1", Tunnel.ServicePort, 1400);
             if (IsDisposed || Disposing) {
                 return;
             }
@@ -279,7 +279,7 @@ namespace MiUsbFix {
                         return;
                     }
                     if (IsDisposed || Disposing ||
-                            !await Pilot.TcpAvailable("127.0.0.1", 32038, 1800)) {
+                            !await Pilot.TcpAvailable("127.0.0.1", Tunnel.ServicePort, 1800)) {
                         return;
                     }
                     trialPrepared = true;

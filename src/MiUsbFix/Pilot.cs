@@ -71,7 +71,7 @@ namespace MiUsbFix {
         }
 
         public static string Format(string host) {
-            return host == null ? "Endereço não configurado" : host + ":32038";
+            return host == null ? "Endereço não configurado" : host + ":" + Tunnel.ServicePort;
         }
     }
 }

@@ -25,7 +25,7 @@ namespace MiUsbFix {
     /// ways to the local service.
     /// </summary>
     internal sealed class Tunnel : IDisposable {
-        private const int ServicePort = 32038;
+        internal const int ServicePort = 32038;
         private const int Retries = 5;
         private readonly object sync = new object();
         private readonly List<TcpClient> connections = new List<TcpClient>();
