@@ -149,7 +149,7 @@ namespace MiUsbFix {
             }
         }
 
-        private async Task<TcpClient> ConnectAsync(string address, int number) {
+        private async Task<TcpClient> ConnectAsync(string remoteHost, int remotePort) {
             TcpClient client = new TcpClient();
             lock (sync) {
                 if (disposed) {
@@ -159,7 +159,7 @@ namespace MiUsbFix {
                 connections.Add(client);
             }
             try {
-                await client.ConnectAsync(address, number);
+                await client.ConnectAsync(remoteHost, remotePort);
                 return client;
             } catch (Exception) {
                 Close(client);
