@@ -261,10 +261,10 @@ namespace MiUsbFix
         private static bool IsUsbDevice(string id)
         {
             if (!id.StartsWith(@"USB\VID_", StringComparison.OrdinalIgnoreCase)) return false;
-            int interface_ = id.IndexOf("&MI_", StringComparison.OrdinalIgnoreCase);
+            int interfaceMark = id.IndexOf("&MI_", StringComparison.OrdinalIgnoreCase);
             // An &MI_ before the backslash that follows "USB\" marks an interface. One found
             // later, inside the serial part, does not.
-            return interface_ < 0 || interface_ > id.IndexOf('\\', 4);
+            return interfaceMark < 0 || interfaceMark > id.IndexOf('\\', 4);
         }
 
         /// <summary>
